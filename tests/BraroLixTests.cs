@@ -33,22 +33,23 @@ public class BraroLixTests
     public void ConfigureWritesProfileKeepsOtherSettingsAndRerunsWithoutDuplicates()
     {
         var root = Scratch(); var lib = Path.Combine(root, "configLibrary"); Directory.CreateDirectory(lib);
-        File.WriteAllText(Path.Combine(lib, "_meta.json"), "{\"entries\":[{\"id\":\"outro\",\"name\":\"Outro\"}],\"appliedId\":\"outro\"}");
+        var metaPath = Path.Combine(lib, "_meta.json"); var profilePath = Path.Combine(lib, Id + ".json");
+        File.WriteAllText(metaPath, "{\"entries\":[{\"id\":\"outro\",\"name\":\"Outro\"}],\"appliedId\":\"outro\"}");
         File.WriteAllText(Path.Combine(root, "claude_desktop_config.json"), "{\"deploymentMode\":\"1p\",\"tema\":\"escuro\"}");
         BraroLix.InstallProfile(root, "chave-1");
-        var profile = Load(Path.Combine(lib, Id + ".json"));
+        var profile = Load(profilePath);
         Assert.Equal("gateway", profile["inferenceProvider"]); Assert.Equal("static", profile["inferenceCredentialKind"]);
         Assert.Equal("bearer", profile["inferenceGatewayAuthScheme"]); Assert.Equal(true, profile["modelPrefer1mContext"]);
         Assert.Equal("https://brarolix.example", profile["inferenceGatewayBaseUrl"]); Assert.Equal("chave-1", profile["inferenceGatewayApiKey"]);
-        var meta = Load(Path.Combine(lib, "_meta.json"));
+        var meta = Load(metaPath);
         Assert.Equal(new[] { "outro", Id }, ((object[])meta["entries"]).Cast<Dictionary<string, object>>().Select(e => e["id"]));
         Assert.Equal(Id, meta["appliedId"]);
         var desktop = Load(Path.Combine(root, "claude_desktop_config.json"));
         Assert.Equal("3p", desktop["deploymentMode"]); Assert.Equal("escuro", desktop["tema"]);
 
         BraroLix.InstallProfile(root, "chave-2");
-        Assert.Single(((object[])Load(Path.Combine(lib, "_meta.json"))["entries"]).Cast<Dictionary<string, object>>(), e => Id.Equals(e["id"]));
-        Assert.Equal("chave-2", Load(Path.Combine(lib, Id + ".json"))["inferenceGatewayApiKey"]);
+        Assert.Single(((object[])Load(metaPath)["entries"]).Cast<Dictionary<string, object>>(), e => Id.Equals(e["id"]));
+        Assert.Equal("chave-2", Load(profilePath)["inferenceGatewayApiKey"]);
         Assert.Empty(Directory.GetFiles(root, "*.tmp", SearchOption.AllDirectories));
     }
 
@@ -70,8 +71,7 @@ public class BraroLixTests
             var plain = Path.Combine(local, "Claude-3p");
             Assert.Equal(plain, Call("ProfileRoot"));
             var packaged = Path.Combine(local, "Packages", "AnthropicPBC.Claude_abc", "LocalCache", "Local", "Claude-3p");
-            Directory.CreateDirectory(Path.Combine(plain, "configLibrary")); Directory.CreateDirectory(Path.Combine(packaged, "configLibrary"));
-            File.WriteAllText(Path.Combine(plain, "configLibrary", "_meta.json"), "{}"); File.WriteAllText(Path.Combine(packaged, "configLibrary", "_meta.json"), "{}");
+            foreach (var root in new[] { plain, packaged }) { Directory.CreateDirectory(Path.Combine(root, "configLibrary")); File.WriteAllText(Path.Combine(root, "configLibrary", "_meta.json"), "{}"); }
             File.SetLastWriteTimeUtc(Path.Combine(plain, "configLibrary", "_meta.json"), DateTime.UtcNow.AddDays(-1));
             Assert.Equal(Path.GetFullPath(packaged), Path.GetFullPath(((string)Call("ProfileRoot")).Replace('\\', '/')));
         });
