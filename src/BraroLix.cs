@@ -63,8 +63,8 @@ public class BraroLix
         Directory.CreateDirectory(configLibrary);
         var meta = Path.Combine(configLibrary, "_meta.json");
         var desktop = Path.Combine(root, "claude_desktop_config.json");
-        var entry = Path.Combine(configLibrary, Id + ".json");
-        var metaConfig = Read(meta); var desktopConfig = Read(desktop); var profileConfig = Read(entry);
+        var profile = Path.Combine(configLibrary, Id + ".json");
+        var metaConfig = Read(meta); var desktopConfig = Read(desktop); var profileConfig = Read(profile);
         // Assumes "entries" deserialized as a JSON array; any other type throws here and nothing
         // is saved.
         var entries = metaConfig.ContainsKey("entries") ? ((object[])metaConfig["entries"]).ToList() : new List<object>();
@@ -83,7 +83,7 @@ public class BraroLix
         // Profile file is written before _meta.json points appliedId at it, and the deployment
         // mode switches last. A failure midway leaves the app on its previous mode rather than
         // referencing a missing profile.
-        Save(entry, profileConfig); Save(meta, metaConfig); Save(desktop, desktopConfig);
+        Save(profile, profileConfig); Save(meta, metaConfig); Save(desktop, desktopConfig);
     }
 
     private static void Apply(string secret)
